@@ -227,7 +227,7 @@ namespace ELVAZO.NetworkClient.Resources
                 if (versionStringIndex > 0)
                 {
                     decimal version;
-                    var source = versionString.Substring(versionString.LastIndexOf('.'));
+                    var source = versionString.Substring(versionString.LastIndexOf('.') + 1);
                     if (decimal.TryParse(source, out version))
                     {
                         var versions = OfficeVersion.GetOfficeVersionInformation();

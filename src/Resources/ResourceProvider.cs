@@ -23,17 +23,13 @@ using ELVAZO.NetworkClient.Exceptions;
 using ELVAZO.NetworkClient.Helpers;
 using ELVAZO.NetworkClient.Model;
 using ELVAZO.NetworkClient.Model.Enums;
-using ELVAZO.NetworkClient.Resources.BrandAndMobile;
 using ELVAZO.NetworkClient.Resources.LegacyResources;
-using ELVAZO.NetworkClient.Resources.NdTools;
 
 using log4net;
 
 using Microsoft.Win32;
 
 using vbAccelerator.Components.Shell;
-
-using Win32;
 
 namespace ELVAZO.NetworkClient.Resources
 {
@@ -91,7 +87,7 @@ namespace ELVAZO.NetworkClient.Resources
                 string[] dateiInhalt;
                 if (commandLine.IndexOf(".elvazo400") > 0)
                 {
-                    pos = commandLine.IndexOf(".elvazo400") + 8;
+                    pos = commandLine.IndexOf(".elvazo400") + 10;
                     dateiName = commandLine.Substring(0, pos).Trim().Replace("\"", "");
 
                     logger.DebugFormat(".elvazo400 Datei gefunden: {0}", dateiName);
@@ -101,9 +97,9 @@ namespace ELVAZO.NetworkClient.Resources
                     logger.DebugFormat(".elvazo400 Program: {0}", dateiInhalt[0]);
                     commandLine = dateiInhalt[0] + commandLine.Substring(pos);
                 }
-                else if (commandLine.ToLowerInvariant().IndexOf(".diaspgm") > 0)
+                else if (commandLine.ToLowerInvariant().IndexOf(".elvazopgm") > 0)
                 {
-                    pos = commandLine.ToLowerInvariant().IndexOf(".diaspgm") + 8;
+                    pos = commandLine.ToLowerInvariant().IndexOf(".elvazopgm") + 10;
 
                     // Sometimes .ndspgm file. is wrapped in quotes, removing any trailing quote
                     if (commandLine.Length > pos && commandLine.Substring(pos, 1) == "\"")
@@ -111,7 +107,7 @@ namespace ELVAZO.NetworkClient.Resources
                         pos++;
                     }
 
-                    dateiName = commandLine.Substring(0, commandLine.ToLowerInvariant().IndexOf(".diaspgm") + 8).Trim().Replace("\"", "");
+                    dateiName = commandLine.Substring(0, commandLine.ToLowerInvariant().IndexOf(".elvazopgm") + 10).Trim().Replace("\"", "");
 
                     logger.DebugFormat(".elvazoPgm Datei gefunden: {0}", dateiName);
 
@@ -718,7 +714,7 @@ namespace ELVAZO.NetworkClient.Resources
             }
             else
             {
-                string commandFileName = "";
+                string commandFileName = command;
                 string commandFileArguments = "";
                 bool quotes = false;
                 for (int i = 0; i < command.Length; i++)
@@ -872,7 +868,7 @@ namespace ELVAZO.NetworkClient.Resources
             return null;
         }
 
-        private static DateTime? LoadModifiedTimeFromCacheFile(string tempDir, string name)
+        internal static DateTime? LoadModifiedTimeFromCacheFile(string tempDir, string name)
         {
             string path = GetTempFilePath(tempDir, name);
 
@@ -988,7 +984,7 @@ namespace ELVAZO.NetworkClient.Resources
 
 
 
-        private static string GetTempFilePath(string tempDir, string file)
+        internal static string GetTempFilePath(string tempDir, string file)
         {
             if (file.StartsWith("\\"))
             {

@@ -1,0 +1,8 @@
+namespace ELVAZO.NetworkClient.Model.Enums
+{
+    public enum ServerFeature
+    {
+        MenufileRecentAndFavorites,
+        VB6RegistrySettings
+    }
+}
