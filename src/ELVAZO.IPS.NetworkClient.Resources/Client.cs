@@ -34,7 +34,7 @@ namespace ELVAZO.NetworkClient.Resources
             try
             {
                 string uri = "net.pipe://localhost/ElvazoClientNET_Manager_" + LookupAccountName.GetLogonId();
-                factory = new ChannelFactory<IManager>(new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), new EndpointAddress(uri));
+                factory = new ChannelFactory<IManager>(new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport), new EndpointAddress(uri));
                 T result = call(factory.CreateChannel());
                 factory.Close();
                 return result;

@@ -32,7 +32,8 @@ namespace ELVAZO.NetworkClient.Resources
 
             logger.DebugFormat("Named Pipe wird registriert: '{0}'", uri);
             host = new ServiceHost(typeof(Manager));
-            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.None), uri);
+            host.AddServiceEndpoint(typeof(IManager), new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport), uri);
+            host.Authorization.ServiceAuthorizationManager = new LogonUserAuthorization();
             host.Open();
         }
 

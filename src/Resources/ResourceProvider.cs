@@ -335,7 +335,7 @@ namespace ELVAZO.NetworkClient.Resources
                     int j = 0;
                     foreach (ConfigClient y in loginInformation.Configurations)
                     {
-                        if (i == j)
+                        if (j <= i)
                         {
                             j++;
                             continue;
@@ -359,7 +359,7 @@ namespace ELVAZO.NetworkClient.Resources
                 }
 
 
-                foreach (var removeIndex in removeIndexes)
+                foreach (var removeIndex in removeIndexes.OrderByDescending(x => x.Value))
                 {
                     if (loginInformation.Configurations.Count > removeIndex.Value)
                     {
@@ -1290,7 +1290,7 @@ namespace ELVAZO.NetworkClient.Resources
                 }
             }
 
-            return null;
+            return resource.Exists ? File.ReadAllBytes(resource.FullPath) : null;
         }
 
 

@@ -76,6 +76,7 @@ namespace ELVAZO.NetworkClient.Tests
             Assert.Empty(info.ActiveSessions);
 
             info.Configurations.Add(new ConfigClient { Name = "Kopie", ServerAddress = "xmlserver", Library = "XMLLIB", Port = 310 });
+            info.Configurations.Add(new ConfigClient { Name = "Kopie VB", ServerAddress = "vbserver", Library = "VBLIB", Port = 311 });
             ResourceProvider.SaveLoginInformation(info);
 
             Assert.Equal(new[] { "XML", "VB" }, ResourceProvider.AssembleLoginInformation().Configurations.Select(x => x.Name));

@@ -69,6 +69,9 @@ namespace ELVAZO.NetworkClient.Tests
 
             ResourceProvider.UpdateResource(session, items[0].Icon);
             Assert.Equal(AsyncResourceStatus.Cached, WaitForLoad(items[0].Icon));
+
+            server.Close();
+            Assert.Equal(menu.Entries.Count, ResourceProvider.GetMenuFile(session, ResourceProvider.GetMenufileUrl(session)).Entries.Count);
         }
 
         [Fact]
