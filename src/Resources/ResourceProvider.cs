@@ -343,12 +343,9 @@ namespace ELVAZO.NetworkClient.Resources
 
                         if (x.ServerAddress == y.ServerAddress && x.Library == y.Library && x.Port == y.Port)
                         {
-                            if (removeIndexes.Count(x1 => x1.Key == j && x1.Value == i) == 0)
+                            if (!removeIndexes.ContainsKey(i))
                             {
-                                if (!removeIndexes.ContainsKey(i))
-                                {
-                                    removeIndexes.Add(i, j);
-                                }
+                                removeIndexes.Add(i, j);
                             }
                         }
 
@@ -407,7 +404,7 @@ namespace ELVAZO.NetworkClient.Resources
             logger.Client("Die Menudatei wird geladen...");
 
             byte[] menufileResource = LoadResource(resource);
-            menufileStream = new MemoryStream(menufileResource);
+            menufileStream = menufileResource != null ? new MemoryStream(menufileResource) : LoadStreamFromCache(sessionData, resource.Name);
 
             logger.Debug("Die Menudatei wird geparst...");
             menufileStream.Position = 0;
@@ -1290,7 +1287,7 @@ namespace ELVAZO.NetworkClient.Resources
                 }
             }
 
-            return resource.Exists ? File.ReadAllBytes(resource.FullPath) : null;
+            return null;
         }
 
 
