@@ -38,8 +38,8 @@ namespace ELVAZO.NetworkClient.Resources
         private static readonly IElvazoClientLog logger = ElvazoClientLogger.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
 
-        private static readonly string PATH_DIASTEMPDIR = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), "ELVAZO");
-        private static readonly string PATH_DIASAPPDIR = Path.Combine(Environment.ExpandEnvironmentVariables("%APPDATA%"), "ELVAZO Network Client .NET");
+        private static readonly string PATH_DIASTEMPDIR = Path.Combine(Environment.ExpandEnvironmentVariables("%TEMP%"), C_PATH_DIASTEMPDIR);
+        private static readonly string PATH_DIASAPPDIR = Path.Combine(Environment.ExpandEnvironmentVariables("%APPDATA%"), C_PATH_DIASAPPDIR);
         private static readonly string PATH_DIASINSTDIR = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
         private const string C_PATH_DIASTEMPDIR = "ELVAZO";
         private const string C_PATH_DIASAPPDIR = "ELVAZO Network Client .NET";
@@ -101,7 +101,7 @@ namespace ELVAZO.NetworkClient.Resources
                 {
                     pos = commandLine.ToLowerInvariant().IndexOf(".elvazopgm") + 10;
 
-                    // Sometimes .ndspgm file. is wrapped in quotes, removing any trailing quote
+                    // Sometimes .elvazoPgm file. is wrapped in quotes, removing any trailing quote
                     if (commandLine.Length > pos && commandLine.Substring(pos, 1) == "\"")
                     {
                         pos++;
@@ -836,7 +836,7 @@ namespace ELVAZO.NetworkClient.Resources
 
 
 
-        // Resxource file paths //
+        // Resource file paths //
 
         public static string CleanUpFileName(string filename)
         {
