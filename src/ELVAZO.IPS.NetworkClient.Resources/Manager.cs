@@ -49,9 +49,7 @@ namespace ELVAZO.NetworkClient.Resources
             lock (instances)
             {
                 logger.DebugFormat("Eine Registieranforderung wurde empfangen... ID: {0}", sessionInfo.ProcessId);
-                SessionInfo bestehendeSession = null;
-
-                bestehendeSession = instances.FirstOrDefault(x => x.ProcessId == sessionInfo.ProcessId && x.Hidden == sessionInfo.Hidden);
+                SessionInfo bestehendeSession = instances.FirstOrDefault(x => x.ProcessId == sessionInfo.ProcessId && x.Hidden == sessionInfo.Hidden);
                 if (bestehendeSession != null)
                 {
                     logger.Debug("Die bestehende Session mit dieser ID wird aktualisiert...");

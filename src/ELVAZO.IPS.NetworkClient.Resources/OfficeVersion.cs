@@ -153,8 +153,7 @@ namespace ELVAZO.NetworkClient.Resources
                             {
                                 if (curver != null)
                                 {
-                                    string defaultValue = curver.GetValue("").ToString();
-                                    return defaultValue;
+                                    return curver.GetValue("").ToString();
                                 }
                             }
                         }
@@ -248,8 +247,7 @@ namespace ELVAZO.NetworkClient.Resources
             var officeVersionInfo = OfficeVersion.GetOfficeSuiteVersionInformation();
             if (officeVersionInfo != null)
             {
-                var suiteVersion = versions.FirstOrDefault(x => x.Version == officeVersionInfo.Version);
-                return suiteVersion;
+                return versions.FirstOrDefault(x => x.Version == officeVersionInfo.Version);
             }
             else
                 return null;

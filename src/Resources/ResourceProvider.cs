@@ -395,8 +395,6 @@ namespace ELVAZO.NetworkClient.Resources
         {
             logger.Debug("Menudateiversion ermitteln...");
 
-            Stream menufileStream = null;
-
             Resource resource = Resource.GetResoure(
                 "menufile.dat", GetSessionTempDir(sessionData));
             resource.Origin = menufileUrl;
@@ -404,7 +402,7 @@ namespace ELVAZO.NetworkClient.Resources
             logger.Client("Die Menudatei wird geladen...");
 
             byte[] menufileResource = LoadResource(resource);
-            menufileStream = menufileResource != null ? new MemoryStream(menufileResource) : LoadStreamFromCache(sessionData, resource.Name);
+            Stream menufileStream = menufileResource != null ? new MemoryStream(menufileResource) : LoadStreamFromCache(sessionData, resource.Name);
 
             logger.Debug("Die Menudatei wird geparst...");
             menufileStream.Position = 0;

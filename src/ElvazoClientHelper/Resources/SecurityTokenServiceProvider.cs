@@ -14,10 +14,6 @@ namespace ELVAZO.NetworkClient.Resources
 
         static IAuthenticationProvider Connect(string hostname, string user, string password)
         {
-            IAuthenticationProvider proxy = null;
-
-            ChannelFactory<IAuthenticationProvider> factory = null;
-
             EndpointAddress address = new EndpointAddress("http://" + hostname + ":309/ELVAZO/AuthenticationService");
 
             WSHttpBinding binding = new WSHttpBinding(System.ServiceModel.SecurityMode.Message)
@@ -25,7 +21,7 @@ namespace ELVAZO.NetworkClient.Resources
                                             OpenTimeout = TimeSpan.FromSeconds(5)
                                         };
 
-            factory = new ChannelFactory<IAuthenticationProvider>(binding, address);
+            ChannelFactory<IAuthenticationProvider> factory = new ChannelFactory<IAuthenticationProvider>(binding, address);
 
             if (!string.IsNullOrEmpty(user) && !string.IsNullOrEmpty(password))
             {
@@ -34,7 +30,7 @@ namespace ELVAZO.NetworkClient.Resources
                 factory.Credentials.Windows.ClientCredential.Password = password;
             }
 
-            proxy = factory.CreateChannel();
+            IAuthenticationProvider proxy = factory.CreateChannel();
             
             proxy.Ping();
 
